@@ -187,16 +187,22 @@ internal static class DesktopCheckBridge
         };
         // Detected counts only running stations. A candidate kept for its reason code does not
         // make the station detected.
-        diagnostic.Station = diagnostic.Station with
+        diagnostic = diagnostic with
         {
-            Detected = !fixtureMode && runningStations.Length > 0
+            Station = diagnostic.Station with
+            {
+                Detected = !fixtureMode && runningStations.Length > 0
+            }
         };
         // The builder's count wins. The candidate list size is used only when it is non-empty, so
         // zero candidates stays null rather than 0.
-        diagnostic.Mission = diagnostic.Mission with
+        diagnostic = diagnostic with
         {
-            CandidateTaskCount = diagnostic.Mission.CandidateTaskCount ??
-                                 (report.MissionCandidates.Count > 0 ? report.MissionCandidates.Count : null)
+            Mission = diagnostic.Mission with
+            {
+                CandidateTaskCount = diagnostic.Mission.CandidateTaskCount ??
+                                     (report.MissionCandidates.Count > 0 ? report.MissionCandidates.Count : null)
+            }
         };
         report = report with
         {

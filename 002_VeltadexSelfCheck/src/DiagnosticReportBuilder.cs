@@ -301,7 +301,7 @@ public static class DiagnosticReportBuilder
             items.Count);
     }
 
-    private static string InferSourceType(string? source)
+    internal static string InferSourceType(string? source)
     {
         if (string.IsNullOrWhiteSpace(source))
         {

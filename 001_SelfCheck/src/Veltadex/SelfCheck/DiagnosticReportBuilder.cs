@@ -275,10 +275,10 @@ public static class DiagnosticReportBuilder
                 detection.Version.IsVerified,
                 detection.Version.DisplayText
             )
-            {
-                MetadataReasonCode = detection.MetadataReasonCode,
-            }
-        );
+        )
+        {
+            MetadataReasonCode = detection.MetadataReasonCode,
+        };
     }
 
     private static DiagnosticCheckInfo BuildCheckInfo(IReadOnlyCollection<CheckItem> items)
@@ -300,7 +300,7 @@ public static class DiagnosticReportBuilder
         );
     }
 
-    private static string InferSourceType(string source)
+    internal static string InferSourceType(string source)
     {
         if (string.IsNullOrWhiteSpace(source))
         {

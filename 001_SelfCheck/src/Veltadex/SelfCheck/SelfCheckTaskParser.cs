@@ -63,7 +63,7 @@ public static class SelfCheckTaskParser
     {
         // A point lacking lat or lon, or with a bad degree value, is skipped without error.
         if (!answer.TryGetProperty(property, out var point) || !TryCoordinate(point, out var latitude, out var longitude)) return;
-        checks.Add(new { label, latitude, longitude });
+        checks.Add(new { point = label, latitude, longitude });
     }
 
     private static bool TryCoordinate(JsonElement point, out double latitude, out double longitude)

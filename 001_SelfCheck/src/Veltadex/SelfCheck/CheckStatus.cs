@@ -1,0 +1,9 @@
+namespace Veltadex.SelfCheck;
+
+public enum CheckStatus
+{
+    Pass,
+    Warning,
+    Error,
+    Incomplete
+}

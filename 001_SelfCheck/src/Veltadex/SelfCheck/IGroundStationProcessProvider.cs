@@ -1,0 +1,6 @@
+namespace Veltadex.SelfCheck;
+
+public interface IGroundStationProcessProvider
+{
+    IReadOnlyList<GroundStationProcessSnapshot> GetProcesses();
+}

@@ -30,9 +30,10 @@ public partial class App : System.Windows.Application
             return;
         }
 
+        // Shutdown stays explicit until the main window is shown: with the default
+        // (OnLastWindowClose), the login dialog closing would end the app even after a login.
+        ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
         var login = new LoginWindow(new DesktopAuthClient());
-        // ShutdownMode is still the default (OnLastWindowClose) here, so closing the login dialog
-        // with no other window open ends the app even before Shutdown runs.
         if (login.ShowDialog() != true || login.Session is null)
         {
             Shutdown();

@@ -1,24 +1,6 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Veltadex.SelfCheck;
-
-public sealed class SelfCheckTask
-{
-    [JsonPropertyName("schema")] public string Schema { get; init; } = "";
-    [JsonPropertyName("sessionId")] public string SessionId { get; init; } = "";
-    [JsonPropertyName("callbackToken")] public string CallbackToken { get; init; } = "";
-    [JsonPropertyName("returnUrl")] public string ReturnUrl { get; init; } = "";
-    [JsonPropertyName("questionId")] public string QuestionId { get; init; } = "";
-    [JsonPropertyName("title")] public string Title { get; init; } = "预规划题目";
-    [JsonPropertyName("questionText")] public string QuestionText { get; init; } = "";
-    [JsonPropertyName("expected")] public ExpectedValues Expected { get; init; } = new();
-}
-
-public sealed class ExpectedValues
-{
-    [JsonExtensionData] public Dictionary<string, JsonElement> Values { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-}
 
 public static class SelfCheckTaskParser
 {
@@ -80,8 +62,8 @@ public static class SelfCheckTaskParser
     {
         if (!answer.TryGetProperty(property, out var point) ||
             !TryCoordinate(point, out var latitude, out var longitude)) return;
-        // Produces entries such as { label = "H", lat = 31.5, lon = 121.25 }.
-        checks.Add(new { label, lat = latitude, lon = longitude });
+        // Produces entries such as { point = "H", latitude = 31.5, longitude = 121.25 }.
+        checks.Add(new { point = label, latitude, longitude });
     }
 
     private static bool TryCoordinate(JsonElement point, out double latitude, out double longitude)

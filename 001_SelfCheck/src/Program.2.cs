@@ -381,21 +381,7 @@ internal static class DesktopCheckBridge
             };
         }
 
-        // Keys are case-insensitive. Entries inside "fields" overwrite top-level properties of the
-        // same name, so {"alt":1,"fields":{"ALT":2}} yields alt = 2. The values are cloned because
-        // the document is disposed when this method returns.
-        var values = root.EnumerateObject()
-            .ToDictionary(
-                property => property.Name,
-                property => property.Value.Clone(),
-                StringComparer.OrdinalIgnoreCase);
-        if (root.TryGetProperty("fields", out var fields) && fields.ValueKind == JsonValueKind.Object)
-        {
-            foreach (var property in fields.EnumerateObject())
-            {
-                values[property.Name] = property.Value.Clone();
-            }
-        }
+        var values = MissionReadService.MissionValues(root);
 
         return new MissionSnapshot
         {

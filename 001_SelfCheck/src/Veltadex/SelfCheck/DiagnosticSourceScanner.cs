@@ -101,7 +101,7 @@ public static class DiagnosticSourceScanner
             {
                 // The mission table is the first one with a text column that holds JSON objects.
                 var objects = await QueryAsync<long>(connection,
-                    $"SELECT COUNT(*) FROM {Quote(table)} WHERE typeof({Quote(column)}) = 'text' AND CASE WHEN json_valid({Quote(column)}) THEN json_type({Quote(column)}) = 'object' END");
+                    $"SELECT EXISTS (SELECT 1 FROM {Quote(table)} WHERE typeof({Quote(column)}) = 'text' AND CASE WHEN json_valid({Quote(column)}) THEN json_type({Quote(column)}) = 'object' END)");
                 if (objects[0] > 0)
                 {
                     var rows = await QueryAsync<long>(connection, $"SELECT COUNT(*) FROM {Quote(table)}");

@@ -79,15 +79,6 @@ public sealed class MissionReadService
         }
 
         var (chosen, root) = selected[0];
-        // Entries inside "fields" override the mission's top-level properties of the same name.
-        var values = root.EnumerateObject().ToDictionary(property => property.Name, property => property.Value, StringComparer.OrdinalIgnoreCase);
-        if (root.TryGetProperty("fields", out var fields) && fields.ValueKind == JsonValueKind.Object)
-        {
-            foreach (var property in fields.EnumerateObject())
-            {
-                values[property.Name] = property.Value;
-            }
-        }
         return new MissionSnapshot
         {
             Source = source,
@@ -99,8 +90,31 @@ public sealed class MissionReadService
             ReadableTaskCount = saved.Count,
             Station = station.Id,
             MissionName = chosen.MissionName,
-            Values = values
+            Values = MissionValues(root)
         };
+    }
+
+    /// <summary>
+    /// The snapshot's values of a mission document, as the bridge's fixture mode reads them too.
+    /// </summary>
+    internal static Dictionary<string, JsonElement> MissionValues(JsonElement root)
+    {
+        // Keys are case-insensitive. Entries inside "fields" overwrite top-level properties of the
+        // same name, so {"alt":1,"fields":{"ALT":2}} yields alt = 2. The values are cloned because
+        // the caller's document is disposed when the caller returns.
+        var values = root.EnumerateObject()
+            .ToDictionary(
+                property => property.Name,
+                property => property.Value.Clone(),
+                StringComparer.OrdinalIgnoreCase);
+        if (root.TryGetProperty("fields", out var fields) && fields.ValueKind == JsonValueKind.Object)
+        {
+            foreach (var property in fields.EnumerateObject())
+            {
+                values[property.Name] = property.Value.Clone();
+            }
+        }
+        return values;
     }
 
     private static MissionCandidate Candidate(int recordId, JsonElement mission) => new(

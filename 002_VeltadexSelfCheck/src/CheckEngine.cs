@@ -348,12 +348,15 @@ public static class CheckEngine
         var action = mission.Number("finishAction");
         var target = FinishActionCode(mode);
         var routeMode = expected.String("finishRouteMode", "direct");
-        // In return mode the saved action must be Return whatever the after-return mode is;
-        // otherwise the mode maps to its own code, and an unknown mode never matches.
-        var expectedAction = routeMode == "return" ? FinishAction.Return : target;
+        // In return mode, and when landing at H without an extra point, the saved action must be
+        // Return whatever the after-return mode is; otherwise the mode maps to its own code, and an
+        // unknown mode never matches.
+        var returns = routeMode == "return"
+            || (!expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land");
+        var expectedAction = returns ? FinishAction.Return : target;
         var matches = expectedAction is not null && action == expectedAction;
-        var expectedLabel = routeMode == "return" ? "返航（完成后" + FinishActionLabel(mode) + "）" : FinishActionLabel(mode);
-        var suggestion = routeMode == "return"
+        var expectedLabel = returns ? "返航（完成后" + FinishActionLabel(mode) + "）" : FinishActionLabel(mode);
+        var suggestion = returns
             ? "请设置为返航动作；返航后的悬停/降落语义按题目要求确认。"
             : "请设置为" + FinishActionLabel(mode) + "。";
         results.Add(new CheckItem(action is null ? CheckStatus.Incomplete : matches ? CheckStatus.Pass : CheckStatus.Error,

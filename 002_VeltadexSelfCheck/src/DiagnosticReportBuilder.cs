@@ -59,8 +59,8 @@ public static class DiagnosticReportBuilder
         var fieldNames = (selectedSource?.Tables.SelectMany(table => table.FieldNames) ?? [])
             .Where(key => !string.IsNullOrWhiteSpace(key))
             .OrderBy(key => key, StringComparer.OrdinalIgnoreCase)
-            .Take(120)
             .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Take(120)
             .ToArray();
         var sourceType = !string.IsNullOrWhiteSpace(mission?.SourceType)
             ? mission.SourceType

@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             if (session is null) return;
             // Taken before the display loop so the status line shows the newest diff even when
             // several arrived in one capture.
-            var latestNew = session.Diffs.LastOrDefault();
+            var latestNew = _displayedDiffCount < session.Diffs.Count ? session.Diffs[^1] : null;
             // _displayedDiffCount marks how many session diffs are already shown; it is reset to 0
             // whenever a new session starts, so each diff is inserted exactly once.
             while (_displayedDiffCount < session.Diffs.Count)

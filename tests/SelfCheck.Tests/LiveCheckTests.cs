@@ -29,6 +29,15 @@ public sealed class LiveCheckTests : IDisposable
         Assert.Equal(1, report.GetProperty("summary").GetProperty("error").GetInt32());
         Assert.Equal(5, report.GetProperty("summary").GetProperty("total").GetInt32());
         Assert.Equal("fixture", report.GetProperty("diagnostic").GetProperty("scan_status").GetString());
+
+        // Landing at H without an extra point is set with the Return action, which both items accept.
+        var task = Path.Combine(_folder, "land-at-home.json");
+        var mission = Path.Combine(_folder, "return.json");
+        await File.WriteAllTextAsync(task, """{"schema":"veltadex.self-check.v1","expected":{"finishActionMode":"land","finishTargetKind":"home"}}""");
+        await File.WriteAllTextAsync(mission, """{"finishAction":1}""");
+        report = await RunBridge(0, "--task", task, "--mission", mission);
+        Assert.Equal("pass", report.GetProperty("status").GetString());
+        Assert.Equal(2, report.GetProperty("summary").GetProperty("pass").GetInt32());
     }
 
     [Fact]

@@ -51,5 +51,11 @@ public sealed class AppTests
         var item = Assert.Single(CheckEngine.Check(task.Expected, snapshot));
         Assert.Equal(("route.coordinate", "H点经纬度", CheckStatus.Pass), (item.Key, item.Label, item.Status));
         Assert.Equal("H点经纬度", Assert.Single(snapshot.CoordinateDisplayFields(task.Expected)).Label);
+
+        // Landing at H without an extra point is set with the Return action, which both items accept.
+        var landAtHome = SelfCheckTaskParser.Parse("""{"schema":"veltadex.self-check.v1","expected":{"finishActionMode":"land","finishTargetKind":"home"}}""")!;
+        using var returning = JsonDocument.Parse("""{"finishAction":1}""");
+        var items = CheckEngine.Check(landAtHome.Expected, new MissionSnapshot { Values = { ["finishAction"] = returning.RootElement.GetProperty("finishAction").Clone() } });
+        Assert.Equal([CheckStatus.Pass, CheckStatus.Pass], items.Select(item => item.Status));
     }
 }

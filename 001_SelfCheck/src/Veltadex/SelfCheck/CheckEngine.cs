@@ -397,15 +397,17 @@ public static class CheckEngine
         }
         double? actual = mission.Number("finishAction");
         string routeMode = expected.String("finishRouteMode", "direct");
-        // In return route mode, the expected code is Return regardless of the mode; mode then only
-        // names what happens after the return.
-        int? expectedAction = routeMode == "return" ? FinishAction.Return : FinishActionCode(mode);
+        // In return route mode, and when landing at H without an extra point, the expected code is
+        // Return regardless of the mode; mode then only names what happens after the return.
+        bool returns = routeMode == "return"
+            || (!expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land");
+        int? expectedAction = returns ? FinishAction.Return : FinishActionCode(mode);
         // An unknown mode yields a null code, so the item can never pass.
         bool ok = expectedAction.HasValue && actual == expectedAction.Value;
-        string expectedText = routeMode == "return"
+        string expectedText = returns
             ? "返航（完成后" + FinishActionLabel(mode) + "）"
             : FinishActionLabel(mode);
-        string suggestion = routeMode == "return"
+        string suggestion = returns
             ? "请设置为返航动作；返航后的悬停/降落语义按题目要求确认。"
             : $"请设置为{FinishActionLabel(mode)}。";
         results.Add(new CheckItem(!actual.HasValue ? CheckStatus.Incomplete : ok ? CheckStatus.Pass : CheckStatus.Error,

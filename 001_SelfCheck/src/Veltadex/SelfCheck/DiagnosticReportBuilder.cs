@@ -56,13 +56,12 @@ public static class DiagnosticReportBuilder
             StringComparison.OrdinalIgnoreCase
         )) ?? (parsedSources.Length == 1 ? parsedSources[0] : sources.Count == 1 ? sources[0] : null);
         var availableFieldNames = selectedSource?.Tables.SelectMany(table => table.FieldNames) ?? [];
-        // Names are sorted, cut to the first 120 and only then de-duplicated, so duplicates inside
-        // the first 120 can leave the final list shorter than 120.
+        // Names are sorted, de-duplicated and only then cut to the first 120.
         var redactedFieldNames = availableFieldNames
             .Where(key => !string.IsNullOrWhiteSpace(key))
             .OrderBy(key => key, StringComparer.OrdinalIgnoreCase)
-            .Take(120)
             .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Take(120)
             .ToArray();
         var sourceType = !string.IsNullOrWhiteSpace(mission?.SourceType)
             ? mission.SourceType

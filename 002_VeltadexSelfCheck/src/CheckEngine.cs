@@ -351,8 +351,8 @@ public static class CheckEngine
         // In return mode, and when landing at H without an extra point, the saved action must be
         // Return whatever the after-return mode is; otherwise the mode maps to its own code, and an
         // unknown mode never matches.
-        var returns = routeMode == "return"
-            || (!expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land");
+        var landsAtHome = !expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land";
+        var returns = routeMode == "return" || landsAtHome;
         var expectedAction = returns ? FinishAction.Return : target;
         var matches = expectedAction is not null && action == expectedAction;
         var expectedLabel = returns ? "返航（完成后" + FinishActionLabel(mode) + "）" : FinishActionLabel(mode);
@@ -366,7 +366,7 @@ public static class CheckEngine
 
         var finishTarget = expected.String("finishTargetKind", "last");
         var finishNeedsPoint = expected.Bool("finishNeedsPoint");
-        if (!finishNeedsPoint && finishTarget == "home" && mode == "land")
+        if (landsAtHome)
             results.Add(new CheckItem(action is null ? CheckStatus.Incomplete : action == FinishAction.Return ? CheckStatus.Pass : CheckStatus.Error,
                 "mission.finish_target", "返航位置", "返航至 H 点降落", action is null ? "未采集" : ActionLabel(action.Value),
                 action is not null && action == FinishAction.Return ? "返航降落设置正确。" : "到 H 点降落应使用返航动作，不需要额外添加 H 点。"));

@@ -51,6 +51,25 @@ public sealed class LiveMissionSnapshot
 
     public string? Error { get; init; }
 
+    public static LiveMissionSnapshot FromDetection(
+        GroundStationDetectionResult detection,
+        string readState,
+        string? error,
+        Dictionary<string, string> fields,
+        List<LiveControlSnapshot> controls) => new()
+    {
+        StationId = detection.StationId,
+        StationName = detection.DisplayName,
+        ProcessId = detection.ProcessId,
+        WindowTitle = detection.WindowTitle,
+        ExecutablePath = detection.ExecutablePath,
+        Version = detection.Version,
+        ReadState = readState,
+        Error = error,
+        Fields = fields,
+        Controls = controls
+    };
+
     public string ToJson()
     {
         return JsonSerializer.Serialize(this, LiveObservationJson.Options);

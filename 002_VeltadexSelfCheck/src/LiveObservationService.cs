@@ -50,17 +50,7 @@ public sealed class LiveObservationService
         // tracker skips, so it adds no diffs.
         LiveMissionSnapshot snapshot = string.Equals(detection.StationId, "WKDES", StringComparison.OrdinalIgnoreCase)
             ? _wkdesReader.Read(detection)
-            : new LiveMissionSnapshot
-            {
-                StationId = detection.StationId,
-                StationName = detection.DisplayName,
-                ProcessId = detection.ProcessId,
-                WindowTitle = detection.WindowTitle,
-                ExecutablePath = detection.ExecutablePath,
-                Version = detection.Version,
-                ReadState = "notCollected",
-                Error = "当前地面站尚未接入实时读取适配器。"
-            };
+            : LiveMissionSnapshot.FromDetection(detection, "notCollected", "当前地面站尚未接入实时读取适配器。", new(StringComparer.OrdinalIgnoreCase), []);
 
         // The read above runs outside the lock so a slow UI Automation read does not block
         // CurrentSession or StopAndSave.

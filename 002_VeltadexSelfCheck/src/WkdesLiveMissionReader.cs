@@ -15,7 +15,7 @@ public sealed class WkdesLiveMissionReader
             : null;
         if (window is null)
         {
-            return Snapshot(detection, "notCollected", "未找到华科尔 WKDES 主窗口，本次未采集。", [], []);
+            return LiveMissionSnapshot.FromDetection(detection, "notCollected", "未找到华科尔 WKDES 主窗口，本次未采集。", [], []);
         }
 
         var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -49,27 +49,8 @@ public sealed class WkdesLiveMissionReader
         catch (ElementNotAvailableException)
         {
             // A control closed while it was read, so this capture may mix two states of the window.
-            return Snapshot(detection, "uncertain", "读取期间界面发生变化，本次记录未确定。", fields, controls);
+            return LiveMissionSnapshot.FromDetection(detection, "uncertain", "读取期间界面发生变化，本次记录未确定。", fields, controls);
         }
-        return Snapshot(detection, "captured", null, fields, controls);
+        return LiveMissionSnapshot.FromDetection(detection, "captured", null, fields, controls);
     }
-
-    private static LiveMissionSnapshot Snapshot(
-        GroundStationDetectionResult detection,
-        string readState,
-        string? error,
-        Dictionary<string, string> fields,
-        List<LiveControlSnapshot> controls) => new()
-    {
-        StationId = detection.StationId,
-        StationName = detection.DisplayName,
-        ProcessId = detection.ProcessId,
-        WindowTitle = detection.WindowTitle,
-        ExecutablePath = detection.ExecutablePath,
-        Version = detection.Version,
-        ReadState = readState,
-        Error = error,
-        Fields = fields,
-        Controls = controls
-    };
 }

@@ -399,8 +399,8 @@ public static class CheckEngine
         string routeMode = expected.String("finishRouteMode", "direct");
         // In return route mode, and when landing at H without an extra point, the expected code is
         // Return regardless of the mode; mode then only names what happens after the return.
-        bool returns = routeMode == "return"
-            || (!expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land");
+        bool landsAtHome = !expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land";
+        bool returns = routeMode == "return" || landsAtHome;
         int? expectedAction = returns ? FinishAction.Return : FinishActionCode(mode);
         // An unknown mode yields a null code, so the item can never pass.
         bool ok = expectedAction.HasValue && actual == expectedAction.Value;
@@ -417,7 +417,7 @@ public static class CheckEngine
 
         string finishTarget = expected.String("finishTargetKind", "last");
         // Landing at H without an extra point must be done with the Return action, not Land.
-        if (!expected.Bool("finishNeedsPoint") && finishTarget == "home" && mode == "land")
+        if (landsAtHome)
         {
             results.Add(new CheckItem(actual.HasValue && actual.Value == FinishAction.Return ? CheckStatus.Pass : CheckStatus.Error,
                 "mission.finish_target", "返航位置", "返航至 H 点降落",

@@ -241,10 +241,6 @@ internal static class DesktopCheckBridge
         var reportItems = items.Select(
             item =>
             {
-                var id = item.Key;
-                var label = item.Label;
-                var expected = item.Expected;
-                var actual = item.Actual;
                 // Any status not listed, including ones added later, is reported as error.
                 var status = item.Status switch
                 {
@@ -253,14 +249,13 @@ internal static class DesktopCheckBridge
                     CheckStatus.Incomplete => "incomplete",
                     _ => "error"
                 };
-                var suggestion = item.Suggestion;
                 return new DesktopCheckItem(
-                    id,
-                    label,
-                    expected,
-                    actual,
+                    item.Key,
+                    item.Label,
+                    item.Expected,
+                    item.Actual,
                     status,
-                    suggestion,
+                    item.Suggestion,
                     item.Position,
                     item.Difference,
                     item.MajorCategory,

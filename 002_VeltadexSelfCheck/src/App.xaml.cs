@@ -20,7 +20,7 @@ public partial class App : System.Windows.Application
 
     private async void Application_Startup(object sender, StartupEventArgs e)
     {
-        _singleInstance = new SingleInstanceCoordinator("Local\\Veltadex.SelfCheck.Desktop");
+        _singleInstance = new SingleInstanceCoordinator(SingleInstanceCoordinator.DefaultName);
         if (!_singleInstance.IsPrimary)
         {
             // A second copy only hands its activation to the first one and exits without signing

@@ -189,7 +189,7 @@ public static class CheckEngine
                 var takeoff = mission.Object("takeoff");
                 // The home object is used only if it carries both coordinates under either name
                 // pair; otherwise takeoff is used, falling back to home.
-                actual = home is { } home1 && (Number(home1, "latitude") ?? Number(home1, "lat")) is not null && (Number(home1, "longitude") ?? Number(home1, "lon")) is not null
+                actual = home is { } homeValue && (Number(homeValue, "latitude") ?? Number(homeValue, "lat")) is not null && (Number(homeValue, "longitude") ?? Number(homeValue, "lon")) is not null
                     ? home
                     : takeoff ?? home;
             }

@@ -164,13 +164,13 @@ public static class DiagnosticReportBuilder
         Directory.CreateDirectory(directory);
         var temporaryPath = fullPath + $".{Guid.NewGuid():N}.tmp";
         var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true };
-        var document2 = JsonSerializer.SerializeToNode(report, options)!;
+        var node = JsonSerializer.SerializeToNode(report, options)!;
         // Every string value in the tree is redacted after serialization, including fields that
         // Build never passed through RedactPath.
-        SanitizeStrings(document2);
+        SanitizeStrings(node);
         try
         {
-            File.WriteAllText(temporaryPath, document2.ToJsonString(options), new UTF8Encoding(false));
+            File.WriteAllText(temporaryPath, node.ToJsonString(options), new UTF8Encoding(false));
             // The report is written to a uniquely named sibling first and then moved over the
             // target, so a failed write never leaves a half-written report at the destination.
             File.Move(temporaryPath, fullPath, overwrite: true);

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         // will report that nothing was returned to the page.
         if (!_resultServer.Start())
         {
-            FooterStatusText.Text = $"本机回传服务端口 {17890} 不可用，桌面端仍可独立检查";
+            FooterStatusText.Text = $"本机回传服务端口 {LocalResultServer.Port} 不可用，桌面端仍可独立检查";
         }
         Loaded += async (_, _) => await ReceiveTaskAsync(showMessage: false);
         Activated += async (_, _) => await ReceiveTaskAsync(showMessage: false);

@@ -456,7 +456,7 @@ public static class CheckEngine
                 var exact = waypoints.FirstOrDefault(point => Number(point, "index") == missionIndex);
                 if (exact.ValueKind == JsonValueKind.Undefined && missionIndex != stationIndex)
                     exact = waypoints.FirstOrDefault(point => Number(point, "index") == stationIndex);
-                target = exact.ValueKind == JsonValueKind.Undefined ? (JsonElement?)null : exact;
+                target = exact.ValueKind == JsonValueKind.Undefined ? null : exact;
                 targetLabel = $"{stationIndex:0} 点";
             }
         }

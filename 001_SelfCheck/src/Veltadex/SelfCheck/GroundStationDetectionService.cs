@@ -200,9 +200,9 @@ public sealed class GroundStationDetectionService
         string? productVersion)
     {
         var cleanFileVersion = IsUsableVersion(fileVersion) ? fileVersion! : "";
-        var cleanProductionVersion = IsUsableVersion(productVersion) ? productVersion! : "";
-        var hasVersion = cleanFileVersion.Length > 0 || cleanProductionVersion.Length > 0;
-        var displayed = cleanFileVersion.Length > 0 ? cleanFileVersion : cleanProductionVersion;
+        var cleanProductVersion = IsUsableVersion(productVersion) ? productVersion! : "";
+        var hasVersion = cleanFileVersion.Length > 0 || cleanProductVersion.Length > 0;
+        var displayed = cleanFileVersion.Length > 0 ? cleanFileVersion : cleanProductVersion;
         // "supported" needs both a usable version and an implemented adapter. An adapter with no
         // readable version gives "limited", and no adapter gives "unsupported" whatever the
         // version.
@@ -211,7 +211,7 @@ public sealed class GroundStationDetectionService
             : definition.AdapterImplemented ? "limited" : "unsupported";
         return new GroundStationVersionInfo(
             cleanFileVersion,
-            cleanProductionVersion,
+            cleanProductVersion,
             hasVersion ? "Windows 文件版本信息" : "进程/窗口特征",
             false,
             support,

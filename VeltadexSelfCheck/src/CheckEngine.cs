@@ -348,10 +348,12 @@ public static class CheckEngine
         var action = mission.Number("finishAction");
         var target = FinishActionCode(mode);
         var routeMode = expected.String("finishRouteMode", "direct");
+        var finishTarget = expected.String("finishTargetKind", "last");
+        var finishNeedsPoint = expected.Bool("finishNeedsPoint");
         // In return mode, and when landing at H without an extra point, the saved action must be
         // Return whatever the after-return mode is; otherwise the mode maps to its own code, and an
         // unknown mode never matches.
-        var landsAtHome = !expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land";
+        var landsAtHome = !finishNeedsPoint && finishTarget == "home" && mode == "land";
         var returns = routeMode == "return" || landsAtHome;
         var expectedAction = returns ? FinishAction.Return : target;
         var matches = expectedAction is not null && action == expectedAction;
@@ -364,8 +366,6 @@ public static class CheckEngine
             action is null ? "未采集" : ActionLabel(action.Value),
             matches ? "完成动作类型符合要求。" : suggestion));
 
-        var finishTarget = expected.String("finishTargetKind", "last");
-        var finishNeedsPoint = expected.Bool("finishNeedsPoint");
         if (landsAtHome)
             results.Add(new CheckItem(action is null ? CheckStatus.Incomplete : action == FinishAction.Return ? CheckStatus.Pass : CheckStatus.Error,
                 "mission.finish_target", "返航位置", "返航至 H 点降落", action is null ? "未采集" : ActionLabel(action.Value),

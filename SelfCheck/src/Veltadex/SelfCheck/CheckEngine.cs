@@ -397,9 +397,10 @@ public static class CheckEngine
         }
         double? actual = mission.Number("finishAction");
         string routeMode = expected.String("finishRouteMode", "direct");
+        string finishTarget = expected.String("finishTargetKind", "last");
         // In return route mode, and when landing at H without an extra point, the expected code is
         // Return regardless of the mode; mode then only names what happens after the return.
-        bool landsAtHome = !expected.Bool("finishNeedsPoint") && expected.String("finishTargetKind", "last") == "home" && mode == "land";
+        bool landsAtHome = !expected.Bool("finishNeedsPoint") && finishTarget == "home" && mode == "land";
         bool returns = routeMode == "return" || landsAtHome;
         int? expectedAction = returns ? FinishAction.Return : FinishActionCode(mode);
         // An unknown mode yields a null code, so the item can never pass.
@@ -415,7 +416,6 @@ public static class CheckEngine
             !actual.HasValue ? "未采集" : ActionLabel(actual.Value),
             ok ? "完成动作类型符合要求。" : suggestion));
 
-        string finishTarget = expected.String("finishTargetKind", "last");
         // Landing at H without an extra point must be done with the Return action, not Land.
         if (landsAtHome)
         {
